@@ -44,10 +44,9 @@ namespace ValheimChestNaming
                 return;
             }
 
-            // Mirrors the trim in ChestNameStore.Set so an all-whitespace entry reports as
-            // cleared, but the message shows the untruncated text even when the stored name was
-            // cut to the limit.
-            string trimmed = (text ?? "").Trim();
+            // Reads the name back as ChestNameStore.Set stored it (trimmed, cut to the limit), so an
+            // all-whitespace entry reports as cleared and the message shows the saved name.
+            string trimmed = ChestNameStore.Get(_container);
             if (string.IsNullOrEmpty(trimmed))
                 Patches.Message(Patches.L("已清除箱子名字", "Container name cleared"));
             else
