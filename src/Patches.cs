@@ -46,10 +46,12 @@ namespace ValheimChestNaming
         {
             if (!ChestNamingPlugin.Enabled.Value || __result == null) return;
 
-            if (!string.IsNullOrEmpty(ChestNameStore.Get(__instance)))
+            // A set custom name is the display name, so the store is read once per hover.
+            string custom = ChestNameStore.Get(__instance);
+            if (!string.IsNullOrEmpty(custom))
             {
                 int lineEnd = __result.IndexOf('\n');
-                __result = ChestNameStore.GetDisplayName(__instance) + (lineEnd < 0 ? "" : __result.Substring(lineEnd));
+                __result = custom + (lineEnd < 0 ? "" : __result.Substring(lineEnd));
             }
 
             if (ChestNamingPlugin.ShowHoverHint.Value)
