@@ -46,11 +46,11 @@ namespace ValheimChestNaming
 
             // Reads the name back as ChestNameStore.Set stored it (trimmed, cut to the limit), so an
             // all-whitespace entry reports as cleared and the message shows the saved name.
-            string trimmed = ChestNameStore.Get(_container);
-            if (string.IsNullOrEmpty(trimmed))
+            string stored = ChestNameStore.Get(_container);
+            if (string.IsNullOrEmpty(stored))
                 Patches.Message(Patches.L("已清除箱子名字", "Container name cleared"));
             else
-                Patches.Message(Patches.L("箱子已命名为「" + trimmed + "」", "Container named \"" + trimmed + "\""));
+                Patches.Message(Patches.L("箱子已命名为「" + stored + "」", "Container named \"" + stored + "\""));
         }
     }
 }
