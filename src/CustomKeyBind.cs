@@ -217,8 +217,7 @@ namespace ValheimChestNaming
 
             // 把非按钮下的标签文本改成本功能名称
             string label = Patches.L("重命名箱子", "Rename container");
-            TMP_Text[] texts = clone.GetComponentsInChildren<TMP_Text>(true);
-            foreach (TMP_Text t in texts)
+            foreach (TMP_Text t in clone.GetComponentsInChildren<TMP_Text>(true))
             {
                 // Texts inside the button show the bound key; changing them would overwrite the
                 // key display with the label.
